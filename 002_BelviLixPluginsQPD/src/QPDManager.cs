@@ -87,6 +87,41 @@ namespace BelviLix.Plugins.QPD
             }            
         }
 
+        /// <summary>
+        /// Copies the family, its variants and its geometry model record of an existing product from
+        /// the source database under airDevice.DatabasePath into the temporary database, and fills
+        /// the air device from them. Errors reach the caller with the message of the failed step.
+        /// </summary>
+        public void CopyAirDeviceRecords(ref AirDevice airDevice)
+        {
+            lock (ThreadLock)
+            {
+                OpenDb(airDevice.DatabasePath);
+                try
+                {
+                    LockDatabaseForRead(ref qbaseSourceFile);
+                    uint qpdClass = dictProductClassCID[airDevice.Class];
+                    string qmodelId = string.Empty;
+                    string qmodelId13 = string.Empty;
+                    string[] sizeList = null;
+
+                    GetFamilyRecordInfoWithProductCode(ref qbaseSourceFile, qpdClass, ref airDevice, ref qmodelId, ref qmodelId13, ref sizeList);
+                    CopyRecord(ref qbaseSourceFile, ref qbaseTempFile);
+                    GetVariantRecordInfoWithProductCode(ref qbaseSourceFile, ref airDevice, qpdClass, sizeList);
+                    CopyVariantRecords(ref qbaseSourceFile, ref qbaseTempFile, qpdClass, sizeList);
+
+                    FetchQmodelRecord(ref qbaseSourceFile, string.IsNullOrEmpty(qmodelId13) ? qmodelId : qmodelId13);
+                    CopyRecord(ref qbaseSourceFile, ref qbaseTempFile);
+                    CopyAttachment(ref qbaseSourceFile, ref qbaseTempFile);
+                    UnlockDatabase(ref qbaseSourceFile);
+                }
+                finally
+                {
+                    qbaseSourceFile.closeDatabase();
+                }
+            }
+        }
+
         private void CreateAirDeviceFamilyRecord(AirDevice airDevice_)
         {            
             CreateRecord(airDevice_.Class, airDevice_.ID);
