@@ -1,0 +1,8 @@
+namespace BelviLix.Plugins.AutoCAD.BL.Utils
+{
+    public enum AcadPluginReturnValue
+    {
+        OK,
+        Cancelled
+    }
+}

@@ -1,0 +1,9 @@
+namespace BelviLix.Plugins.AutoCAD.BL.Utils
+{
+    public enum SelectObjectsRetVal
+    {
+        OK,
+        Cancelled,
+        Error
+    }
+}
