@@ -25,6 +25,25 @@ namespace BelviLix.Tests
         }
 
         [Fact]
+        public void InsertDeviceCommandWritesTheDeviceProject()
+        {
+            TestProject.Load("1B");
+            BelviLixPlugin plugin = new BelviLixPlugin();
+            plugin.Initialize();
+
+            plugin.InsertDevice();
+
+            string file = plugin.CustomerData.GetApplicationTempFilePath(plugin.CustomerData.SessionGuid + ".xml");
+            using (FileStream stream = File.OpenRead(file))
+            {
+                DeviceProject project = (DeviceProject)new DataContractSerializer(typeof(DeviceProject), PluginDevice.GetKnownTypes()).ReadObject(stream);
+                Assert.Equal(250.0, Property(project.Devices.Single(), "Diameter_mm"));
+                Assert.Equal(80.0, Property(project.Devices[0], "AirFlow_ls"));
+                Assert.Equal(plugin.CustomerData.SessionGuid, project.Devices[0].CustomerData.SessionGuid);
+            }
+        }
+
+        [Fact]
         public void InitializeLoadsTheConfiguredMenu()
         {
             AutoCADDevicePluginApplication application = NewApplication();
