@@ -125,10 +125,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public void CreateExtensionDictionary()
         {
-            if (ExtensionDictionary.IsNull)
-            {
-                ExtensionDictionary = new ObjectId(new DBDictionary());
-            }
+            ExtensionDictionary = new ObjectId(new DBDictionary());
         }
     }
 

@@ -1,5 +1,5 @@
-// Stand-in for AutoCAD's ribbon (Autodesk.Windows): the ribbon's tabs, panels and buttons. A button
-// runs its command handler with itself as the parameter.
+// Stand-in for AutoCAD's ribbon (Autodesk.Windows): the ribbon's tabs, panels and buttons. Clicking a
+// button runs its command handler with the button as the parameter.
 using System.Collections.Generic;
 using System.Windows.Input;
 
@@ -45,11 +45,6 @@ namespace Autodesk.Windows
         public object CommandParameter { get; set; }
 
         public ICommand CommandHandler { get; set; }
-
-        public void Execute()
-        {
-            CommandHandler.Execute(this);
-        }
     }
 }
 

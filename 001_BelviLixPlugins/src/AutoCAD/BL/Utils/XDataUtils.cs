@@ -16,7 +16,11 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
             using (Transaction transaction = database.TransactionManager.StartTransaction())
             {
                 DBObject entity = transaction.GetObject(GetObjectId(database, handle), OpenMode.ForWrite);
-                entity.CreateExtensionDictionary();
+                if (entity.ExtensionDictionary.IsNull)
+                {
+                    entity.CreateExtensionDictionary();
+                }
+
                 DBDictionary dictionary = (DBDictionary)transaction.GetObject(entity.ExtensionDictionary, OpenMode.ForWrite);
                 Xrecord xrecord = new Xrecord { Data = new ResultBuffer(new TypedValue((int)DxfCode.Text, data)) };
                 dictionary.SetAt(appName + "_" + key, xrecord);
