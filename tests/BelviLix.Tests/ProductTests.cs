@@ -106,7 +106,7 @@ namespace BelviLix.Tests
 
             RibbonTab tab = ComponentManager.Ribbon.Tabs.Last();
             Assert.Equal(application.CustomerData.Customer, tab.Title);
-            Assert.Equal(new[] { "Insert", "Update" }, tab.Panels.Single().Source.Items.Select(button => button.Text));
+            Assert.Equal(new[] { "Insert", "Update" }, tab.Panels.Single().Source.Items.Select(item => item.Text));
             RibbonButton button = tab.Panels[0].Source.Items[1];
             button.CommandHandler.Execute(button);
             Assert.Equal("BLUPDATE ", Application.DocumentManager.MdiActiveDocument.CommandLine.Last());
