@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using BelviLix.Plugins.Models.Ventilation;
@@ -625,38 +626,53 @@ namespace BelviLix.Plugins.QPD
 
         public void OpenTempDb(ref AirDevice airDevice)
         {
+            string tempPath = null;
             try
             {
                 // GetTempFileName creates an empty file to reserve a unique name; the database
-                // uses the same name with a .qpd extension and the placeholder is then deleted.
-                string tempPath = Path.GetTempFileName();
+                // uses the same name with a .qpd extension and the placeholder is then deleted,
+                // whether or not the database could be opened.
+                tempPath = Path.GetTempFileName();
                 TempQpdFileName = Path.ChangeExtension(tempPath, ".qpd");
 
                 CreateOpenDatabase(Mode.NewDB, ref qbaseTempFile, TempQpdFileName);
 
-                File.Delete(tempPath);
                 airDevice.QpdTempFileName = TempQpdFileName;
             }
             catch
             {
                 throw new Exception("Database handling error.");
             }
+            finally
+            {
+                if (tempPath != null)
+                {
+                    File.Delete(tempPath);
+                }
+            }
         }
         public void OpenTempDb(ref Shunt shunt)
         {
+            string tempPath = null;
             try
             {
-                string tempPath = Path.GetTempFileName();
+                tempPath = Path.GetTempFileName();
                 TempQpdFileName = Path.ChangeExtension(tempPath, ".qpd");
 
                 CreateOpenDatabase(Mode.NewDB, ref qbaseTempFile, TempQpdFileName);
 
-                File.Delete(tempPath);
                 shunt.QpdFileName = TempQpdFileName;
             }
             catch
             {
                 throw new Exception("Cannot create temporary database.");
+            }
+            finally
+            {
+                if (tempPath != null)
+                {
+                    File.Delete(tempPath);
+                }
             }
         }
 
@@ -1009,9 +1025,8 @@ namespace BelviLix.Plugins.QPD
                 {
                     //O - 8
                     float diameter = 0;
-                    // float.TryParse uses the current culture, so the decimal separator in the
-                    // model parameters must match it.
-                    if (float.TryParse(d, out diameter))
+                    // The model parameters use a point as the decimal separator in every culture.
+                    if (float.TryParse(d, NumberStyles.Float, CultureInfo.InvariantCulture, out diameter))
                     {
                         PipeConnInfos[0] = new CqpdPipeConnectionInfo
                         {
@@ -1053,7 +1068,8 @@ namespace BelviLix.Plugins.QPD
                 {
                     //IDA-15, IDA-20, IDA-25
                     float d1f = 0, d2f = 0, d3f = 0, d4f = 0;
-                    if (float.TryParse(d1, out d1f) && float.TryParse(d2, out d2f) && float.TryParse(d3, out d3f) && float.TryParse(d4, out d4f))
+                    if (float.TryParse(d1, NumberStyles.Float, CultureInfo.InvariantCulture, out d1f) && float.TryParse(d2, NumberStyles.Float, CultureInfo.InvariantCulture, out d2f)
+                        && float.TryParse(d3, NumberStyles.Float, CultureInfo.InvariantCulture, out d3f) && float.TryParse(d4, NumberStyles.Float, CultureInfo.InvariantCulture, out d4f))
                     {
                         PipeConnInfos[0] = new CqpdPipeConnectionInfo
                         {

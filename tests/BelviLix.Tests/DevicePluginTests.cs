@@ -157,7 +157,9 @@ namespace BelviLix.Tests
 
             AcadHandlesList copy = new AcadHandlesList("1A");
             Assert.True(copy.Add(handles));
-            Assert.Equal(new[] { "1A", "1A", "1B" }, copy.ToArray());
+            Assert.Equal(new[] { "1A", "1B" }, copy.ToArray());
+            Assert.Equal("1A 1B", copy.GetAcadHandlesString());
+            Assert.False(copy.Add(handles));
             Assert.False(copy.Add(new AcadHandlesList()));
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using BelviLix.Plugins.Models;
 using BelviLix.Plugins.Models.Shunt;
@@ -189,7 +190,21 @@ namespace BelviLix.Tests
         [Fact]
         public void CreateShuntRecordsNeedsPipeDiameters()
         {
-            foreach (string modelParams in new[] { "D=28", "D1=20;D2=20;D3=25;D4=25", "L=300" })
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("fi-FI");
+            try
+            {
+                CreateShuntRecordsWithModelParams();
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        private static void CreateShuntRecordsWithModelParams()
+        {
+            foreach (string modelParams in new[] { "D=28.5", "D1=20.5;D2=20;D3=25;D4=25", "L=300" })
             {
                 Shunt shunt = new Shunt { ProductID = "SHUNT-" + new string('X', 40), ProductCode = "CODE", QModelID = "SHUNTMODEL", QModelParams = modelParams };
                 QPDManager manager = NewManager(shunt.QModelID);

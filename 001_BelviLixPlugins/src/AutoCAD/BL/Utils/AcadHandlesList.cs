@@ -74,7 +74,7 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
         }
 
         /// <summary>
-        /// Copies handles without the checks made by Add, so duplicates may enter; returns true
+        /// Copies handles through Add, so handles already in the list are skipped; returns true
         /// when anything was appended.
         /// </summary>
         public bool Add(AcadHandlesList handles_list)
@@ -82,7 +82,7 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
             int old_count = this.Count;
             foreach (string handle in handles_list.mHandles)
             {
-                mHandles.Add(handle);
+                this.Add(handle);
             }
 
             return this.Count > old_count;

@@ -237,10 +237,11 @@ namespace BelviLix.Plugins.Products.AutoCAD.Shunt
                                 break;
                             }
                         }
-                        // When the selection is cancelled or fails, nothing is read and the loop
-                        // moves on to the next pipe. A pipe left unread keeps SystemID 0 and
-                        // Pressure 0.
+                        // When the selection fails, nothing is read and the loop moves on to the
+                        // next pipe. A pipe left unread keeps SystemID 0 and Pressure 0.
                         break;
+                    case SelectObjectsRetVal.Cancelled:
+                        return null;
                 }
             }
             // Two pipes that were both left unread still pass this check, since both keep the
@@ -388,18 +389,18 @@ namespace BelviLix.Plugins.Products.AutoCAD.Shunt
                     Point3D position = magiComUtils.GetPartAttribute<Point3D>(belviLixshunt_.Handle, "/part/position/wcs");
                     Vector3D direction = magiComUtils.GetPartAttribute<Vector3D>(belviLixshunt_.Handle, "/part/direction/wcs");
                     Vector3D normal = magiComUtils.GetPartAttribute<Vector3D>(belviLixshunt_.Handle, "/part/normal/wcs");
-                    //Erase the original shunt unit
-                    magiComUtils.ErasePart(belviLixshunt_.Handle);
+                    // System IDs are carried over from the old unit so the new unit and the stored
+                    // XML keep the circuits the replaced unit was connected to.
+                    updatedShunt_.PrimCircuit.SystemID = belviLixshunt_.PrimCircuit.SystemID;
+                    updatedShunt_.SecCircuit.SystemID = belviLixshunt_.SecCircuit.SystemID;
                     //Create a new shunt unit based on the input data
                     int belviLixVersion = magiComUtils.GetVersion();
                     string acadHandle = CreateShunt(updatedShunt_, belviLixVersion, position, direction, normal);
                     if (AcadHandlesList.IsRealAcadHandle(acadHandle))
                     {
+                        //Erase the original shunt unit once its replacement exists
+                        magiComUtils.ErasePart(belviLixshunt_.Handle);
                         updatedShunt_.Handle = acadHandle;
-                        // System IDs are carried over from the old unit so the stored XML keeps
-                        // the circuits the replaced unit was connected to.
-                        updatedShunt_.PrimCircuit.SystemID = belviLixshunt_.PrimCircuit.SystemID;
-                        updatedShunt_.SecCircuit.SystemID = belviLixshunt_.SecCircuit.SystemID;
                         SetShuntXMLDataToXRec(acadHandle, updatedShunt_);
                         return true;
                     }
@@ -507,7 +508,16 @@ namespace BelviLix.Plugins.Products.AutoCAD.Shunt
         {
             qpdManager = new QPDManager();
             qpdManager.OpenTempDb(ref customerShunt);
-            qpdManager.CreateShuntRecords(customerShunt);
+            try
+            {
+                qpdManager.CreateShuntRecords(customerShunt);
+            }
+            catch
+            {
+                qpdManager.CloseDB();
+                DeleteTempDatabase(customerShunt);
+                throw;
+            }
             qpdManager.CloseDB();
         }
 
@@ -539,26 +549,29 @@ namespace BelviLix.Plugins.Products.AutoCAD.Shunt
         }
 
         /// <summary>
-        /// The temp database is deleted only on success. If AddDeviceToBelviLixProject fails, the
-        /// throw skips DeleteTempDatabase and the file is left behind.
+        /// The temp database is deleted whether or not AddDeviceToBelviLixProject succeeds.
         /// </summary>
         private void AddShuntToBelviLixProject(Shunt shunt_)
         {
             //Create BelviLix temp database
             CreateTempDatabase(shunt_);
-
-            // The product ID is cut to 30 characters and used as the user code as well.
-            string partProductID = shunt_.LengthLimitedProductID(30);
-            string partUserCode = partProductID;
-
-            // A non-zero return code from the project call means failure.
-            if (0 != magiComUtils.AddDeviceToBelviLixProject(shunt_.QpdFileName, "hShuntStationType", shunt_.UserCode, partUserCode, partProductID))
+            try
             {
-                throw new Exception();
-            }
+                // The product ID is cut to 30 characters and used as the user code as well.
+                string partProductID = shunt_.LengthLimitedProductID(30);
+                string partUserCode = partProductID;
 
-            //Delete BelviLix temp database
-            DeleteTempDatabase(shunt_);
+                // A non-zero return code from the project call means failure.
+                if (0 != magiComUtils.AddDeviceToBelviLixProject(shunt_.QpdFileName, "hShuntStationType", shunt_.UserCode, partUserCode, partProductID))
+                {
+                    throw new Exception();
+                }
+            }
+            finally
+            {
+                //Delete BelviLix temp database
+                DeleteTempDatabase(shunt_);
+            }
         }
 
         private string CreateShunt(Shunt shunt_, int belviLixVersion, Point3D position_, Vector3D direction_, Vector3D normal_)
@@ -588,7 +601,7 @@ namespace BelviLix.Plugins.Products.AutoCAD.Shunt
                     return magiComUtils.CreatePressureIndependentControlValveShunt(shunt_.UserCode, shunt_.LengthLimitedProductID(30),
                         shunt_.LengthLimitedProductID(30), shunt_.PrimCircuit.SystemID.ToString(),
                         shunt_.SecCircuit.SystemID.ToString(), GetShuntPPDialogAttributeList(), shunt_.PrimCircuit.Flow_ls.ToString(cultureInfo),
-                        shunt_.PrimCircuit.DrivingPressure_Pa.ToString(cultureInfo), shunt_.CValve.DPMin_Pa.ToString(), shunt_.CValve.DPMax_Pa.ToString(),
+                        shunt_.PrimCircuit.DrivingPressure_Pa.ToString(cultureInfo), shunt_.CValve.DPMin_Pa.ToString(cultureInfo), shunt_.CValve.DPMax_Pa.ToString(cultureInfo),
                         "1", shunt_.DeltaT().ToString(cultureInfo), 5.0.ToString(cultureInfo), 5.0.ToString(cultureInfo),
                         position_, direction_, normal_);
                 default:

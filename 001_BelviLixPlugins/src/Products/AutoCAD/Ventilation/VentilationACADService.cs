@@ -49,23 +49,28 @@ namespace BelviLix.Plugins.Products.AutoCAD.Ventilation
                     selectedVariantId = airDevice.GetSelectedVariantId();
                 }
 
-                // Any nonzero result counts as failure; the empty message sends control to the
-                // catch with no extra detail.
-                if (this.magiComUtils.AddDeviceToBelviLixProject(airDevice.QpdTempFileName, airDevice.Class, selectedVariantUserCode, airDevice.ID, selectedVariantId) != 0)
+                try
                 {
-                    throw new Exception(string.Empty);
+                    // Any nonzero result counts as failure; the empty message sends control to the
+                    // catch with no extra detail.
+                    if (this.magiComUtils.AddDeviceToBelviLixProject(airDevice.QpdTempFileName, airDevice.Class, selectedVariantUserCode, airDevice.ID, selectedVariantId) != 0)
+                    {
+                        throw new Exception(string.Empty);
+                    }
+
+                    if (airDevice.DatabaseExistent == null || airDevice.DatabaseExistent == false)
+                    {
+                        // The size index is looked up only after registration, so the family must
+                        // already exist in the project.
+                        airDevice.VariantSizeIndex = this.magiComUtils.FindVariantSizeIndexFromFamily(airDevice.Class, airDevice.ID, airDevice.GetSelectedVariantId());
+                    }
+                }
+                finally
+                {
+                    // The temporary file is deleted whether or not registration succeeded.
+                    this.DeleteTempDatabase(airDevice);
                 }
 
-                if (airDevice.DatabaseExistent == null || airDevice.DatabaseExistent == false)
-                {
-                    // The size index is looked up only after registration, so the family must
-                    // already exist in the project.
-                    airDevice.VariantSizeIndex = this.magiComUtils.FindVariantSizeIndexFromFamily(airDevice.Class, airDevice.ID, airDevice.GetSelectedVariantId());
-                }
-
-                // Deletion happens only on success; if an earlier step throws, the temporary file
-                // is left in place.
-                this.DeleteTempDatabase(airDevice);
                 // Runs after the size index is set, because the terminal-device sequences send
                 // VariantSizeIndex.
                 this.BelviLixCommandLine(airDevice, selectedVariantUserCode);
@@ -90,14 +95,22 @@ namespace BelviLix.Plugins.Products.AutoCAD.Ventilation
             // Passed by ref because opening can update airDevice, e.g. whether its database
             // already exists.
             this.qpdManager.OpenTempDb(ref airDevice);
-
-            if (airDevice.DatabaseExistent == null || airDevice.DatabaseExistent == false)
+            try
             {
-                this.qpdManager.CreateAirDeviceRecords(airDevice);
+                if (airDevice.DatabaseExistent == null || airDevice.DatabaseExistent == false)
+                {
+                    this.qpdManager.CreateAirDeviceRecords(airDevice);
+                }
+                else
+                {
+                    this.qpdManager.CopyAirDeviceRecords(ref airDevice);
+                }
             }
-            else
+            catch
             {
-                this.qpdManager.CopyAirDeviceRecords(ref airDevice);
+                this.qpdManager.CloseDB();
+                this.DeleteTempDatabase(airDevice);
+                throw;
             }
 
             this.qpdManager.CloseDB();
