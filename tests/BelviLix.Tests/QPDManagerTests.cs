@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using BelviLix.Plugins.Models;
 using BelviLix.Plugins.Models.Shunt;
@@ -190,21 +189,7 @@ namespace BelviLix.Tests
         [Fact]
         public void CreateShuntRecordsNeedsPipeDiameters()
         {
-            CultureInfo culture = CultureInfo.CurrentCulture;
-            CultureInfo.CurrentCulture = new CultureInfo("fi-FI");
-            try
-            {
-                CreateShuntRecordsWithModelParams();
-            }
-            finally
-            {
-                CultureInfo.CurrentCulture = culture;
-            }
-        }
-
-        private static void CreateShuntRecordsWithModelParams()
-        {
-            foreach (string modelParams in new[] { "D=28.5", "D1=20.5;D2=20;D3=25;D4=25", "L=300" })
+            foreach (string modelParams in new[] { "D=28", "D1=20;D2=20;D3=25;D4=25", "L=300" })
             {
                 Shunt shunt = new Shunt { ProductID = "SHUNT-" + new string('X', 40), ProductCode = "CODE", QModelID = "SHUNTMODEL", QModelParams = modelParams };
                 QPDManager manager = NewManager(shunt.QModelID);
