@@ -462,13 +462,13 @@ namespace BelviLix.Plugins.QPD
                 throw new Exception("Model not found.");
             }
 
-            short calculationModelId = 0;
-            if (!source.getShort((short)CQbaseFile.IDSingle.CalculationMode, ref calculationModelId))
+            short calculationMode = 0;
+            if (!source.getShort((short)CQbaseFile.IDSingle.CalculationMode, ref calculationMode))
             {
                 throw new Exception("Sizing mode not found.");
             }
 
-            airDevice.SizingMode = calculationModelId;
+            airDevice.SizingMode = calculationMode;
         }
 
         private void CopyVariantRecords(ref CQbaseFile source, ref CQbaseFile target, uint qpdClass, string[] sizeList)

@@ -52,9 +52,9 @@ namespace BelviLix.Plugins.Models.Device
         /// <summary>
         /// Keeps X and Y and replaces only Z; always returns true.
         /// </summary>
-        public bool SetHeightPosition(double newHeightPostion)
+        public bool SetHeightPosition(double newHeightPosition)
         {
-            this.Position = new Point3D(this.Position.X, this.Position.Y, newHeightPostion);
+            this.Position = new Point3D(this.Position.X, this.Position.Y, newHeightPosition);
             return true;
         }
 

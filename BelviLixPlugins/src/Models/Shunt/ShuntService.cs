@@ -22,6 +22,6 @@ namespace BelviLix.Plugins.Models.Shunt
 
         public abstract bool UpdateShuntUnit(Shunt belviLixShunt, Shunt updatedShunt);
 
-        public abstract bool ReplaceShuntUnit(Shunt belviLixshunt_, Shunt updatedShunt_);
+        public abstract bool ReplaceShuntUnit(Shunt belviLixShunt_, Shunt updatedShunt_);
     }
 }

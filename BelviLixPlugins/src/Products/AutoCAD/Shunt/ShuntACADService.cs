@@ -375,7 +375,7 @@ namespace BelviLix.Plugins.Products.AutoCAD.Shunt
             // stay changed.
             return false;
         }
-        public override bool ReplaceShuntUnit(Shunt belviLixshunt_, Shunt updatedShunt_)
+        public override bool ReplaceShuntUnit(Shunt belviLixShunt_, Shunt updatedShunt_)
         {
             try
             {
@@ -383,23 +383,23 @@ namespace BelviLix.Plugins.Products.AutoCAD.Shunt
                 // touched. A failure here leaves the existing unit in place.
                 AddShuntToBelviLixProject(updatedShunt_);
 
-                if (AcadHandlesList.IsRealAcadHandle(belviLixshunt_.Handle))
+                if (AcadHandlesList.IsRealAcadHandle(belviLixShunt_.Handle))
                 {
                     //Get part position, rotation and normal information
-                    Point3D position = magiComUtils.GetPartAttribute<Point3D>(belviLixshunt_.Handle, "/part/position/wcs");
-                    Vector3D direction = magiComUtils.GetPartAttribute<Vector3D>(belviLixshunt_.Handle, "/part/direction/wcs");
-                    Vector3D normal = magiComUtils.GetPartAttribute<Vector3D>(belviLixshunt_.Handle, "/part/normal/wcs");
+                    Point3D position = magiComUtils.GetPartAttribute<Point3D>(belviLixShunt_.Handle, "/part/position/wcs");
+                    Vector3D direction = magiComUtils.GetPartAttribute<Vector3D>(belviLixShunt_.Handle, "/part/direction/wcs");
+                    Vector3D normal = magiComUtils.GetPartAttribute<Vector3D>(belviLixShunt_.Handle, "/part/normal/wcs");
                     // System IDs are carried over from the old unit so the new unit and the stored
                     // XML keep the circuits the replaced unit was connected to.
-                    updatedShunt_.PrimCircuit.SystemID = belviLixshunt_.PrimCircuit.SystemID;
-                    updatedShunt_.SecCircuit.SystemID = belviLixshunt_.SecCircuit.SystemID;
+                    updatedShunt_.PrimCircuit.SystemID = belviLixShunt_.PrimCircuit.SystemID;
+                    updatedShunt_.SecCircuit.SystemID = belviLixShunt_.SecCircuit.SystemID;
                     //Create a new shunt unit based on the input data
                     int belviLixVersion = magiComUtils.GetVersion();
                     string acadHandle = CreateShunt(updatedShunt_, belviLixVersion, position, direction, normal);
                     if (AcadHandlesList.IsRealAcadHandle(acadHandle))
                     {
                         //Erase the original shunt unit once its replacement exists
-                        magiComUtils.ErasePart(belviLixshunt_.Handle);
+                        magiComUtils.ErasePart(belviLixShunt_.Handle);
                         updatedShunt_.Handle = acadHandle;
                         SetShuntXMLDataToXRec(acadHandle, updatedShunt_);
                         return true;
@@ -427,7 +427,7 @@ namespace BelviLix.Plugins.Products.AutoCAD.Shunt
             public const string ShuntValveKVValuesDisabledInPP = "125003";
             public const string ShuntMinDriveDPDisabledInPP = "125004";
             public const string ShuntSizingFlowDisabledInPP = "125005";
-            public const string ShuntTempDiffDisabledinPP = "125006";            
+            public const string ShuntTempDiffDisabledInPP = "125006";            
         }
        
         private string GetShuntPPDialogAttributeList()
@@ -441,7 +441,7 @@ namespace BelviLix.Plugins.Products.AutoCAD.Shunt
                 shuntBehaviorCodes.Add(ShuntBehaviorCodes.ShuntValveConfTypeDisabledInPP);
                 shuntBehaviorCodes.Add(ShuntBehaviorCodes.ShuntValveKVValuesDisabledInPP);
                 shuntBehaviorCodes.Add(ShuntBehaviorCodes.ShuntSizingFlowDisabledInPP);
-                shuntBehaviorCodes.Add(ShuntBehaviorCodes.ShuntTempDiffDisabledinPP);
+                shuntBehaviorCodes.Add(ShuntBehaviorCodes.ShuntTempDiffDisabledInPP);
             }
             else
             {
