@@ -442,10 +442,11 @@ namespace BelviLix.Plugins.QPD
             }
 
             string installationDefinition = string.Empty;
-            // When installation definition is missing the family defaults to "CH".
+            // When installation definition is missing the family defaults to "CH", a ceiling device
+            // with a horizontal duct.
             if (!source.getStr((short)CQbaseFile.IDSingle.InstallationDefinition, ref installationDefinition))
             {
-                airDevice.InstallationDefinition = "CH";
+                airDevice.InstallationDefinition = Ceiling + DuctHoriz;
             }
             else
             {
