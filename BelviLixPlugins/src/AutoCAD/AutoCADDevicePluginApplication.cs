@@ -20,7 +20,7 @@ namespace BelviLix.Plugins.AutoCAD
     /// <summary>
     /// Plug-in entry point; AutoCAD calls Initialize on load and Terminate on shutdown.
     /// </summary>
-    public class AutoCADDevicePluginApplication : DevicePluginApplication, Autodesk.AutoCAD.Runtime.IExtensionApplication
+    public class AutoCADDevicePluginApplication : DevicePluginApplication, IExtensionApplication
     {
         public AutoCADDevicePluginApplication(string pluginName, string loggingConfigurationFile) : base(pluginName, loggingConfigurationFile)
         {
@@ -40,13 +40,12 @@ namespace BelviLix.Plugins.AutoCAD
                 // is reported as an error.
                 if (!string.IsNullOrEmpty(CustomerData.Application_CUIX_Filename))
                 {
-                    string cui = CustomerData.GetCUIXFilePath();
-                    string file = cui;
-                    if (!File.Exists(file))
+                    string cuixFile = CustomerData.GetCUIXFilePath();
+                    if (!File.Exists(cuixFile))
                     {
-                        throw new ApplicationException("Could not find the missing file: " + cui);
+                        throw new ApplicationException("Could not find the missing file: " + cuixFile);
                     }
-                    this.LoadCuix(file);
+                    this.LoadCuix(cuixFile);
                 }
             }
             catch (System.Exception ex)
@@ -103,15 +102,15 @@ namespace BelviLix.Plugins.AutoCAD
         {
             try
             {
-                Autodesk.AutoCAD.ApplicationServices.Application.UnloadPartialMenu(cuixFile);
-                Autodesk.AutoCAD.ApplicationServices.Application.LoadPartialMenu(cuixFile);
+                Application.UnloadPartialMenu(cuixFile);
+                Application.LoadPartialMenu(cuixFile);
             }
             catch (System.Exception)
             {
                 try
                 {
-                    Autodesk.AutoCAD.ApplicationServices.Application.UnloadPartialMenu(cuixFile);
-                    Autodesk.AutoCAD.ApplicationServices.Application.LoadPartialMenu(cuixFile);
+                    Application.UnloadPartialMenu(cuixFile);
+                    Application.LoadPartialMenu(cuixFile);
                 }
                 catch (System.Exception)
                 {

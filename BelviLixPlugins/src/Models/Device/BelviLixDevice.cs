@@ -18,7 +18,7 @@ namespace BelviLix.Plugins.Models.Device
         {
             // The result of the registration call is ignored, so the command below runs even if
             // registration failed.
-            MagiComUtils.GetMagiComUtilsInstance().AddDeviceToBelviLixProject(CustomerData.GetApplicationTempFilePath(base.DatabaseFileName), base.ClassName, base.UserCode, base.FamilyKey, base.ID);
+            MagiComUtils.GetMagiComUtilsInstance().AddDeviceToBelviLixProject(CustomerData.GetApplicationTempFilePath(DatabaseFileName), ClassName, UserCode, FamilyKey, ID);
             var editor = Application.DocumentManager.MdiActiveDocument.Editor;
             // Editor.Command runs synchronously, so the finish message below appears after the
             // command completes.

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using System.Text;
 
 namespace BelviLix.Plugins.AutoCAD.BL.Utils
@@ -13,7 +12,7 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
         /// <summary>
         /// Returns the list of AutoCAD handles
         /// </summary>
-        public System.Collections.Generic.IList<string> GetHandlesList()
+        public IList<string> GetHandlesList()
         {
             // Returns the live inner list, so changes made through it skip the duplicate and
             // handle checks.
@@ -31,9 +30,7 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
         /// </summary>
         public AcadHandlesList(string partHandles)
         {
-            List<string> handles = new List<string>();
-            handles.AddRange(partHandles.Split(' ').ToList());
-            foreach (string handle in handles)
+            foreach (string handle in partHandles.Split(' '))
             {
                 if (IsRealAcadHandle(handle))
                     this.Add(handle);

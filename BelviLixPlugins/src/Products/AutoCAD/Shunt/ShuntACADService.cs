@@ -274,8 +274,7 @@ namespace BelviLix.Plugins.Products.AutoCAD.Shunt
                                 string shuntxml = XDataUtils.GetXrecord(handle, XRecAppName, XrecAppKey);
                                 if (!string.IsNullOrEmpty(shuntxml))
                                 {
-                                    Shunt shuntcadobject = new Shunt();
-                                    shuntcadobject = XmlSerializeUtils.DeserializeObject<Shunt>(shuntxml);
+                                    Shunt shuntcadobject = XmlSerializeUtils.DeserializeObject<Shunt>(shuntxml);
                                     shuntcadobject.Handle = handle;
                                     //Read system id's
                                     shuntcadobject.PrimCircuit.SystemID = magiComUtils.GetPartAttribute<int>(handle, "/part/system/id");
@@ -314,10 +313,8 @@ namespace BelviLix.Plugins.Products.AutoCAD.Shunt
 
         public override void UpdateShuntData(ref Shunt shunt_, double? pressureReq_, List<BelviLixProjectSystem> heatSystems_)
         {
-            string systemIndex = String.Empty;
-
             //Primary circuit
-            systemIndex = FindSystemIndex(ref heatSystems_, shunt_.PrimCircuit.SystemID);
+            string systemIndex = FindSystemIndex(ref heatSystems_, shunt_.PrimCircuit.SystemID);
             shunt_.PrimCircuit.DrivingPressure_Pa = magiComUtils.GetPartAttribute<double>(shunt_.Handle, "/part/shunt/drivingpressure/pa");
             shunt_.PrimCircuit.Flow_ls = magiComUtils.GetPartAttribute<double>(shunt_.Handle, "/part/shunt/primary/qv/ls");
             // A missing pressure requirement is stored as 0 Pa.
@@ -590,7 +587,7 @@ namespace BelviLix.Plugins.Products.AutoCAD.Shunt
                         shunt_.LengthLimitedProductID(30), shunt_.PrimCircuit.SystemID.ToString(),
                         shunt_.SecCircuit.SystemID.ToString(), GetShuntPPDialogAttributeList(), shunt_.PrimCircuit.Flow_ls.ToString(cultureInfo),
                         shunt_.PrimCircuit.DrivingPressure_Pa.ToString(cultureInfo), shunt_.CValve.KVSMax.ToString(cultureInfo), shunt_.CValve.KVSMin.ToString(cultureInfo),
-                        1.ToString(), shunt_.DeltaT().ToString(cultureInfo), 5.0.ToString(cultureInfo), 5.0.ToString(cultureInfo),
+                        "1", shunt_.DeltaT().ToString(cultureInfo), 5.0.ToString(cultureInfo), 5.0.ToString(cultureInfo),
                         position_, direction_, normal_);
                 case 2:
                     if (belviLixVersion < 20174000)
@@ -610,7 +607,7 @@ namespace BelviLix.Plugins.Products.AutoCAD.Shunt
                         shunt_.PrimCircuit.SystemID.ToString(), shunt_.SecCircuit.SystemID.ToString(), GetShuntPPDialogAttributeList(),
                         shunt_.PrimCircuit.Flow_ls.ToString(cultureInfo), shunt_.PrimCircuit.DrivingPressure_Pa.ToString(cultureInfo),
                         shunt_.BValve.KVMin.ToString(cultureInfo), shunt_.BValve.KVMax.ToString(cultureInfo), shunt_.CValve.KV.ToString(cultureInfo),
-                        psConfigVersion.ToString(), shunt_.DeltaT().ToString(cultureInfo), 5.0.ToString(cultureInfo), 5.0.ToString(cultureInfo),
+                        psConfigVersion, shunt_.DeltaT().ToString(cultureInfo), 5.0.ToString(cultureInfo), 5.0.ToString(cultureInfo),
                         position_, direction_, normal_);
             }
         }

@@ -55,7 +55,7 @@ namespace BelviLix.Plugins.Products.AutoCAD.Ventilation
         {
             // Major and minor only, e.g. version 20.1 gives "20.1"; build and revision are
             // dropped.
-            return string.Format("{0}.{1}", Autodesk.AutoCAD.ApplicationServices.Core.Application.Version.Major.ToString(), Autodesk.AutoCAD.ApplicationServices.Core.Application.Version.Minor.ToString());
+            return string.Format("{0}.{1}", Autodesk.AutoCAD.ApplicationServices.Core.Application.Version.Major, Autodesk.AutoCAD.ApplicationServices.Core.Application.Version.Minor);
         }
 
         private List<BelviLixProjectSystem> GetBelviLixSystemsWithName(string systemName)
@@ -83,7 +83,6 @@ namespace BelviLix.Plugins.Products.AutoCAD.Ventilation
             public int Version
             {
                 get { return IntVersion; }
-                private set { }
             }
 
             public override string ToString()

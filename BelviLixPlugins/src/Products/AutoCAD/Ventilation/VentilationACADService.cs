@@ -79,7 +79,7 @@ namespace BelviLix.Plugins.Products.AutoCAD.Ventilation
             }
             catch (Exception ex)
             {
-                MessageBoxResult dialogResult = MessageBox.Show("Cannot insert device to BelviLix project." + Environment.NewLine + ex.Message, "Air device insert operation", MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show("Cannot insert device to BelviLix project." + Environment.NewLine + ex.Message, "Air device insert operation", MessageBoxButton.OK, MessageBoxImage.Hand);
             }
 
             return null;
